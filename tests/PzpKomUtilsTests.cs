@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using Syvafen.PortalZP.Internal;
@@ -34,6 +36,15 @@ namespace Syvafen.PortalZP.Tests
       Assert.Equal("&lt;a b=&quot;1&quot; c=&apos;2&apos;&gt;&amp;ž", PzpKomUtils.HtmlSpecialChars("<a b=\"1\" c='2'>&ž"));
       Byte[] xml = Convert.FromBase64String(PzpKomUtils.CreateB64Iso88592Xml("<a>žluťoučký</a>"));
       Assert.Equal("<?xml version=\"1.0\" encoding=\"ISO-8859-2\"?>\r\n<a>žluťoučký</a>", Encoding.GetEncoding("ISO-8859-2").GetString(xml));
+    }
+
+    [Fact]
+    public void B64KomprimujString_nenechava_docasny_soubor()
+    {
+      String[] pred = Directory.GetFiles(Path.GetTempPath());
+      Byte[] zip = Convert.FromBase64String(PzpKomUtils.B64KomprimujString("<a>data</a>"));
+      Assert.NotEmpty(zip);
+      Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath()).Except(pred), f => new FileInfo(f).Length == zip.Length && File.ReadAllBytes(f).SequenceEqual(zip));
     }
   }
 }

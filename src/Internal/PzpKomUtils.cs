@@ -153,9 +153,10 @@ namespace Syvafen.PortalZP.Internal
     internal static string B64KomprimujString(string str)
     {
       string output = "";
+      string zipPath = null;
       try
       {
-        string zipPath = Path.GetTempFileName();
+        zipPath = Path.GetTempFileName();
         // The using blocks must close before the file is read back, because the zip central
         // directory is written only when the archive is disposed.
         using (FileStream fs = new FileStream(zipPath, FileMode.Create))
@@ -169,8 +170,12 @@ namespace Syvafen.PortalZP.Internal
       catch
       {
         // Any failure is reported as an empty string, so callers cannot tell an error from empty
-        // output. The temp file is not deleted.
+        // output.
         output = "";
+      }
+      finally
+      {
+        if (zipPath != null) { File.Delete(zipPath); }
       }
       return output;
     }
