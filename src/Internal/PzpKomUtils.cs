@@ -204,7 +204,7 @@ namespace Syvafen.PortalZP.Internal
       // EscapeDataString has a length limit, so the text is escaped in pieces of 32000 characters.
       // For example, 70000 characters give pieces of 32000, 32000 and 6000. If the length is an
       // exact multiple, the last piece is empty.
-      int cntCh = (int)(str.Length / StepLen);
+      int cntCh = str.Length / StepLen;
       for (int ii = 0; ii <= cntCh; ii++)
       {
         writeBuffer.Append(System.Uri.EscapeDataString(ii < cntCh ? str.Substring(ii * StepLen, StepLen) : str.Substring(ii * StepLen)));
@@ -218,8 +218,7 @@ namespace Syvafen.PortalZP.Internal
       // Characters that charset lacks are replaced.
       string iso88592Xml = @"<?xml version=""1.0"" encoding=""ISO-8859-2""?>" + "\r\n" + utf8InnerXml;
       // nasledujici radek resi win1250 machine jako ISO-8859-2
-      var encoded = System.Convert.ToBase64String(System.Text.Encoding.Convert(System.Text.Encoding.UTF8, System.Text.Encoding.GetEncoding(@"ISO-8859-2"), System.Text.Encoding.UTF8.GetBytes(iso88592Xml)), Base64FormattingOptions.InsertLineBreaks);
-      return encoded;
+      return System.Convert.ToBase64String(System.Text.Encoding.Convert(System.Text.Encoding.UTF8, System.Text.Encoding.GetEncoding(@"ISO-8859-2"), System.Text.Encoding.UTF8.GetBytes(iso88592Xml)), Base64FormattingOptions.InsertLineBreaks);
     }
   }
 }
